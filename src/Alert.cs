@@ -1,0 +1,7 @@
+namespace UMKBCoreAPI.Models.Api.Responses
+{
+    public class Alert
+    {
+        public string Message { get; set; }
+    }
+}
