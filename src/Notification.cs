@@ -297,7 +297,7 @@ namespace LorraRel
         /// All fields are static, so each construction overwrites the shared configuration for
         /// every instance; a chat left empty keeps whatever URL an earlier instance set, or null.
         /// </summary>
-        public Notification(string botToken, string projectChat, string devOpsChat, string UMKBChat)
+        public Notification(string botToken, string projectChat, string devOpsChat, string UMKBChat, string apiUrl = "https://api.telegram.org")
         {
             if (string.IsNullOrEmpty(botToken))
             {
@@ -315,20 +315,20 @@ namespace LorraRel
             {
                 // The URL ends with "text=" or "caption=" so callers append the built text
                 // directly as the query value, unencoded.
-                urlProjectChat = $"https://api.telegram.org/bot{botToken}/sendMessage?chat_id={projectChat}&text=";
-                urlProjectChatAndFile = $"https://api.telegram.org/bot{botToken}/sendDocument?chat_id={projectChat}&caption=";
+                urlProjectChat = $"{apiUrl}/bot{botToken}/sendMessage?chat_id={projectChat}&text=";
+                urlProjectChatAndFile = $"{apiUrl}/bot{botToken}/sendDocument?chat_id={projectChat}&caption=";
             }
 
             if (!string.IsNullOrEmpty(devOpsChat))
             {
-                urlDevOpsChat = $"https://api.telegram.org/bot{botToken}/sendMessage?chat_id={devOpsChat}&text=";
-                urlDevOpsChatAndFile = $"https://api.telegram.org/bot{botToken}/sendDocument?chat_id={devOpsChat}&caption=";
+                urlDevOpsChat = $"{apiUrl}/bot{botToken}/sendMessage?chat_id={devOpsChat}&text=";
+                urlDevOpsChatAndFile = $"{apiUrl}/bot{botToken}/sendDocument?chat_id={devOpsChat}&caption=";
             }
 
             if (!string.IsNullOrEmpty(UMKBChat))
             {
-                urlUMKBChat = $"https://api.telegram.org/bot{botToken}/sendMessage?chat_id={UMKBChat}&text=";
-                urlUMKBChatAndFile = $"https://api.telegram.org/bot{botToken}/sendDocument?chat_id={UMKBChat}&caption=";
+                urlUMKBChat = $"{apiUrl}/bot{botToken}/sendMessage?chat_id={UMKBChat}&text=";
+                urlUMKBChatAndFile = $"{apiUrl}/bot{botToken}/sendDocument?chat_id={UMKBChat}&caption=";
             }
 
             // The client is created only after all URLs are set, so a non-null client is what the
