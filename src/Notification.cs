@@ -115,7 +115,7 @@ namespace LorraRel
             try
             {
                 // Delivery errors are ignored; the response status is never checked.
-                await client.GetAsync(GetURL(type) + BuildText(type, level, message));
+                await client.GetAsync(GetURL(type) + Uri.EscapeDataString(BuildText(type, level, message)));
             }
             catch
             {
@@ -132,8 +132,8 @@ namespace LorraRel
             
             try
             {
-                await client.GetAsync(GetURL(type) + BuildText(type, level, $"Exception: {ex.Message}{Environment.NewLine}" +
-                                                                            $"StackTrace: {ex.StackTrace}"));
+                await client.GetAsync(GetURL(type) + Uri.EscapeDataString(BuildText(type, level, $"Exception: {ex.Message}{Environment.NewLine}" +
+                                                                            $"StackTrace: {ex.StackTrace}")));
             }
             catch
             {
@@ -156,7 +156,7 @@ namespace LorraRel
                     // and its position decides what is sent.
                     content.Add(new StreamContent(file), "document", fileName);
 
-                    await client.PostAsync(GetURLFile(type) + BuildText(type, level, message), content);
+                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(BuildText(type, level, message)), content);
                     
                     // Any failure, including a null route URL, is swallowed so alerting never
                     // breaks the calling request.
@@ -186,7 +186,7 @@ namespace LorraRel
                     streamContent.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
                     content.Add(streamContent, "document", fileName);
 
-                    await client.PostAsync(GetURLFile(type) + BuildText(type, level, message), content);
+                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(BuildText(type, level, message)), content);
                     
                     return;
                 }
@@ -221,7 +221,7 @@ namespace LorraRel
                     streamContent.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
                     content.Add(streamContent, "document", "Request.txt");
 
-                    await client.PostAsync(GetURLFile(type) + text, content);
+                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(text), content);
                     
                     return;
                 }
@@ -281,7 +281,7 @@ namespace LorraRel
                     streamContent.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
                     content.Add(streamContent, "document", "Request.txt");
 
-                    await client.PostAsync(GetURLFile(type) + text, content);
+                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(text), content);
                     
                     return;
                 }
@@ -313,8 +313,8 @@ namespace LorraRel
             
             if (!string.IsNullOrEmpty(projectChat))
             {
-                // The URL ends with "text=" or "caption=" so callers append the built text
-                // directly as the query value, unencoded.
+                // The URL ends with "text=" or "caption=" so callers append the built text,
+                // escaped, as the query value.
                 urlProjectChat = $"{apiUrl}/bot{botToken}/sendMessage?chat_id={projectChat}&text=";
                 urlProjectChatAndFile = $"{apiUrl}/bot{botToken}/sendDocument?chat_id={projectChat}&caption=";
             }

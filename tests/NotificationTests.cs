@@ -53,7 +53,7 @@ namespace LorraRel.Tests
         {
             try
             {
-                throw new InvalidOperationException("boom");
+                throw new InvalidOperationException("boom & #1");
             }
             catch (Exception ex)
             {
@@ -68,12 +68,12 @@ namespace LorraRel.Tests
         [InlineData(Notification.Type.User, ProjectChat)]
         public async Task SendsTextAndStringFileToTheChatOfTheType(Notification.Type type, string chat)
         {
-            var text = Lines($"Type: {type}", "Level: Warning", "Message: disk full");
+            var text = Lines($"Type: {type}", "Level: Warning", "Message: disk 95% full & rising #2 + logs");
 
-            await notification.SendText(type, Notification.Level.Warning, "disk full");
+            await notification.SendText(type, Notification.Level.Warning, "disk 95% full & rising #2 + logs");
             Assert.Equal((chat, text), (Last.ChatId, Last.Text));
 
-            await notification.SendTextAndFile(type, Notification.Level.Warning, "disk full", "file body");
+            await notification.SendTextAndFile(type, Notification.Level.Warning, "disk 95% full & rising #2 + logs", "file body");
             Assert.Equal((chat, text, "Request.txt", "file body"), (Last.ChatId, Last.Text, Last.FileName, Last.FileContent));
         }
 
@@ -84,7 +84,7 @@ namespace LorraRel.Tests
 
             await notification.SendText(Notification.Type.Server, Notification.Level.Exception, ex);
 
-            Assert.Equal(Lines("Type: Server", "Level: Exception", "Message: Exception: boom", "StackTrace: " + ex.StackTrace), Last.Text);
+            Assert.Equal(Lines("Type: Server", "Level: Exception", "Message: Exception: boom & #1", "StackTrace: " + ex.StackTrace), Last.Text);
         }
 
         [Fact]
@@ -95,11 +95,11 @@ namespace LorraRel.Tests
 
             using (var file = File.OpenRead(path))
             {
-                await notification.SendTextAndFile(Notification.Type.Data, Notification.Level.Info, "upload", file, "data.txt");
+                await notification.SendTextAndFile(Notification.Type.Data, Notification.Level.Info, "upload #3", file, "data.txt");
             }
             File.Delete(path);
 
-            Assert.Equal(("data.txt", "file content"), (Last.FileName, Last.FileContent));
+            Assert.Equal((Lines("Type: Data", "Level: Info", "Message: upload #3"), "data.txt", "file content"), (Last.Text, Last.FileName, Last.FileContent));
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace LorraRel.Tests
 
             await notification.SendTextAndFileControllerException(Notification.Type.Controller, Notification.Level.Exception, ex, new { Name = "Иван", Note = (string)null });
 
-            Assert.Equal(Lines("Type: Controller", "Level: Exception", "Message: ControllerName: SendsControllerException", "Exception: boom", "StackTrace: " + ex.StackTrace), Last.Text);
+            Assert.Equal(Lines("Type: Controller", "Level: Exception", "Message: ControllerName: SendsControllerException", "Exception: boom & #1", "StackTrace: " + ex.StackTrace), Last.Text);
             Assert.Equal(("Request.txt", "{\"Name\":\"Иван\"}"), (Last.FileName, Last.FileContent));
         }
 
@@ -125,9 +125,9 @@ namespace LorraRel.Tests
         [InlineData(600, "Info", "Info")]
         public async Task SendsControllerResponseByStatus(int status, string type, string level)
         {
-            await notification.SendTextAndFileControllerResponse(status, new Alert { Message = "not found" }, new { Id = 7 });
+            await notification.SendTextAndFileControllerResponse(status, new Alert { Message = "not found #7" }, new { Id = 7 });
 
-            Assert.Equal(Lines($"Type: {type}", $"Level: {level}", "ControllerName: SendsControllerResponseByStatus", "Message: {\"Message\":\"not found\"}"), Last.Text);
+            Assert.Equal(Lines($"Type: {type}", $"Level: {level}", "ControllerName: SendsControllerResponseByStatus", "Message: {\"Message\":\"not found #7\"}"), Last.Text);
             Assert.Equal((ProjectChat, "Request.txt", "{\"Id\":7}"), (Last.ChatId, Last.FileName, Last.FileContent));
         }
 
