@@ -221,7 +221,8 @@ namespace LorraRel
                     streamContent.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
                     content.Add(streamContent, "document", "Request.txt");
 
-                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(text), content);
+                    // Telegram rejects a caption over 1024 characters, so a long stack trace is cut there.
+                    await client.PostAsync(GetURLFile(type) + Uri.EscapeDataString(text.Length > 1024 ? text.Substring(0, 1024) : text), content);
                     
                     return;
                 }

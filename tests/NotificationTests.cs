@@ -49,16 +49,26 @@ namespace LorraRel.Tests
             return string.Join(Environment.NewLine, lines);
         }
 
+        private static void Throw(int depth)
+        {
+            if (depth > 0)
+            {
+                Throw(depth - 1);
+            }
+            throw new InvalidOperationException("boom & #1");
+        }
+
         private static Exception Thrown()
         {
             try
             {
-                throw new InvalidOperationException("boom & #1");
+                Throw(15);
             }
             catch (Exception ex)
             {
                 return ex;
             }
+            return null;
         }
 
         [Theory]
@@ -109,7 +119,7 @@ namespace LorraRel.Tests
 
             await notification.SendTextAndFileControllerException(Notification.Type.Controller, Notification.Level.Exception, ex, new { Name = "Иван", Note = (string)null });
 
-            Assert.Equal(Lines("Type: Controller", "Level: Exception", "Message: ControllerName: SendsControllerException", "Exception: boom & #1", "StackTrace: " + ex.StackTrace), Last.Text);
+            Assert.Equal(Lines("Type: Controller", "Level: Exception", "Message: ControllerName: SendsControllerException", "Exception: boom & #1", "StackTrace: " + ex.StackTrace).Substring(0, 1024), Last.Text);
             Assert.Equal(("Request.txt", "{\"Name\":\"Иван\"}"), (Last.FileName, Last.FileContent));
         }
 

@@ -43,7 +43,13 @@ namespace TelegramBotApi
                 return Results.Json(new { ok = false, description = "Bad Request: chat_id is empty" }, statusCode: 400);
             }
 
-            var message = new Message { ChatId = chatId, Text = request.Query[textName], FileName = file?.FileName };
+            string text = request.Query[textName];
+            if (textName == "caption" && text?.Length > 1024)
+            {
+                return Results.Json(new { ok = false, description = "Bad Request: message caption is too long" }, statusCode: 400);
+            }
+
+            var message = new Message { ChatId = chatId, Text = text, FileName = file?.FileName };
             if (file != null)
             {
                 using (var reader = new StreamReader(file.OpenReadStream()))
